@@ -64,7 +64,7 @@ public static class ApiEndpoints
       {
         try 
         {
-          var (png, _) = await phone.ScreenshotAsync(serial, ct);
+          var (png, _, _) = await phone.ScreenshotAsync(serial, ct);
           return Results.File(fileContents: png, contentType: "image/png");
         }
         catch (AdbException ex) { return Problem(message: ex.Message); }
