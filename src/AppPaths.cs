@@ -15,8 +15,10 @@ public static class AppPaths
     /// <summary>The adb that comes with scrcpy, so scrcpy and the app talk to the same adb server.</summary>
     public static string AdbExe => Path.Combine(ScrcpyDir, "adb.exe");
 
-    public static string DataDir =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FenriVia");
+    /// <summary>DoNotVerify gives the folder's path even before it exists; Program creates it.</summary>
+    public static string DataDir => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+        "FenriVia");
 
     public static string SettingsFile => Path.Combine(DataDir, "settings.json");
 
