@@ -40,6 +40,7 @@ public sealed class ApiTests(AppFixture app) : IAsyncLifetime
     [Fact]
     public async Task Saved_settings_ask_a_restart_only_for_the_port_keep_the_last_address_and_outlive_a_restart()
     {
+        var stored = (await app.Client.GetFromJsonAsync<JsonElement>("/api/settings")).GetProperty("wifi").GetProperty("lastAddress").ToString();
         var same = await app.Client.PutAsJsonAsync("/api/settings", new JsonObject
         {
             ["pullFolder"] = app.PullDir, ["defaultDevice"] = "ABC", ["wifi"] = new JsonObject { ["lastAddress"] = "10.9.9.9:5555" },
@@ -47,7 +48,7 @@ public sealed class ApiTests(AppFixture app) : IAsyncLifetime
         var answer = await same.Content.ReadFromJsonAsync<JsonElement>();
         Assert.False(answer.GetProperty("restart").GetBoolean());
         Assert.Equal("ABC", answer.GetProperty("settings").GetProperty("defaultDevice").GetString());
-        Assert.Equal(JsonValueKind.Null, answer.GetProperty("settings").GetProperty("wifi").GetProperty("lastAddress").ValueKind);
+        Assert.Equal(stored, answer.GetProperty("settings").GetProperty("wifi").GetProperty("lastAddress").ToString());
 
         var saved = await app.NextEventAsync("settings", async () =>
         {

@@ -102,8 +102,9 @@ public sealed class AppFixture : IDisposable
         return (result.GetProperty("isError").GetBoolean(), content[content.GetArrayLength() - 1].GetProperty("text").GetString()!, content);
     }
 
-    /// <summary>Listens on /api/events, runs <paramref name="trigger"/>, and returns the first event of that type.</summary>
-    public async Task<JsonElement> NextEventAsync(string type, Func<Task> trigger)
+    /// <summary>Listens on /api/events, runs <paramref name="trigger"/>, and returns the data of the first event of
+    /// that type that <paramref name="match"/> takes.</summary>
+    public async Task<JsonElement> NextEventAsync(string type, Func<Task> trigger, Func<JsonElement, bool>? match = null)
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
         using var response = await Client.GetAsync("/api/events", HttpCompletionOption.ResponseHeadersRead, timeout.Token);
@@ -114,7 +115,8 @@ public sealed class AppFixture : IDisposable
         {
             if (!line.StartsWith("data: ")) continue;
             var e = JsonDocument.Parse(line["data: ".Length..]).RootElement;
-            if (e.GetProperty("type").GetString() == type) return e.GetProperty("data");
+            if (e.GetProperty("type").GetString() == type && (match is null || match(e.GetProperty("data"))))
+                return e.GetProperty("data");
         }
 
         throw new InvalidOperationException("The event stream ended.");
