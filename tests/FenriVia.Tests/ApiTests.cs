@@ -7,11 +7,8 @@ namespace FenriVia.Tests;
 
 /// <summary>The /api routes the page calls, the page itself, and who may call them.</summary>
 [Collection("app")]
-public sealed class ApiTests(AppFixture app) : IAsyncLifetime
+public sealed class ApiTests(AppFixture app) : AppTest(app)
 {
-    public Task InitializeAsync() => app.ResetAsync();
-    public Task DisposeAsync() => Task.CompletedTask;
-
     [Fact]
     public async Task State_gives_the_mcp_address_the_tool_count_and_the_phones()
     {

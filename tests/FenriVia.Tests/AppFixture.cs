@@ -140,5 +140,12 @@ public sealed class AppFixture : IDisposable
     }
 }
 
+/// <summary>Each test starts from the one ready USB phone and the test's settings.</summary>
+public abstract class AppTest(AppFixture app) : IAsyncLifetime
+{
+    public Task InitializeAsync() => app.ResetAsync();
+    public Task DisposeAsync() => Task.CompletedTask;
+}
+
 [CollectionDefinition("app")]
 public sealed class AppCollection : ICollectionFixture<AppFixture>;

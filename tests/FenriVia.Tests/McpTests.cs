@@ -8,11 +8,8 @@ namespace FenriVia.Tests;
 
 /// <summary>The JSON-RPC side of /mcp, as an MCP client speaks to it.</summary>
 [Collection("app")]
-public sealed class McpTests(AppFixture app) : IAsyncLifetime
+public sealed class McpTests(AppFixture app) : AppTest(app)
 {
-    public Task InitializeAsync() => app.ResetAsync();
-    public Task DisposeAsync() => Task.CompletedTask;
-
     [Fact]
     public async Task Get_describes_the_server()
     {

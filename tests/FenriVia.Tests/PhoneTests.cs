@@ -6,11 +6,8 @@ namespace FenriVia.Tests;
 
 /// <summary>The MCP phone tools and the device routes, run through adb against the stand-in phone.</summary>
 [Collection("app")]
-public sealed class PhoneTests(AppFixture app) : IAsyncLifetime
+public sealed class PhoneTests(AppFixture app) : AppTest(app)
 {
-    public Task InitializeAsync() => app.ResetAsync();
-    public Task DisposeAsync() => Task.CompletedTask;
-
     [Fact]
     public async Task Phone_list_names_the_phone_with_its_facts()
     {

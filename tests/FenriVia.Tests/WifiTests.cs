@@ -7,12 +7,9 @@ namespace FenriVia.Tests;
 
 /// <summary>Switching a phone to Wi-Fi, connecting by IP and reconnecting at start, through the /api routes.</summary>
 [Collection("app")]
-public sealed class WifiTests(AppFixture app) : IAsyncLifetime
+public sealed class WifiTests(AppFixture app) : AppTest(app)
 {
     private const string Address = "127.0.0.1:5555";
-
-    public Task InitializeAsync() => app.ResetAsync();
-    public Task DisposeAsync() => Task.CompletedTask;
 
     private async Task<(HttpStatusCode Status, JsonElement Body)> ConnectAsync(object body)
     {
