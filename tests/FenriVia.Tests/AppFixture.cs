@@ -41,10 +41,11 @@ public sealed class AppFixture : IDisposable
     /// <summary>Puts back the one ready USB phone of a first start and the test's settings.</summary>
     public async Task ResetAsync()
     {
-        foreach (var name in new[] { "state.json", "input.log", "scrcpy.log" })
-            File.Delete(Path.Combine(PhoneDir, name));
+        // The files go before state.json: a stand-in run in between seeds both again.
         if (Directory.Exists(Path.Combine(PhoneDir, "storage")))
             Directory.Delete(Path.Combine(PhoneDir, "storage"), recursive: true);
+        foreach (var name in new[] { "input.log", "scrcpy.log", "state.json" })
+            File.Delete(Path.Combine(PhoneDir, name));
         var defaults = new JsonObject { ["pullFolder"] = PullDir };
         (await Client.PutAsJsonAsync("/api/settings", defaults)).EnsureSuccessStatusCode();
     }
