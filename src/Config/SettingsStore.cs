@@ -49,7 +49,12 @@ public sealed class SettingsStore
             // JSON keep their initializer values.
             if (File.Exists(file)) return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(file), Json.Options) ?? new AppSettings();
         }
-        catch { /* bozuk ayar dosyası = varsayılanlarla devam, çökme yok */ }
+        catch (Exception ex)
+        {
+            // An unreadable file stops the start: falling back to defaults would turn every permission back on and
+            // write them over the user's file on the next save.
+            throw new IOException($"The settings file {file} could not be read: {ex.Message} Fix or remove it, then start FenriVia again.", ex);
+        }
         return new AppSettings();
     }
 

@@ -64,6 +64,22 @@ public sealed class ApiTests(AppFixture app) : AppTest(app)
     }
 
     [Fact]
+    public void A_settings_file_that_cannot_be_read_stops_the_start_and_is_kept()
+    {
+        var data = Path.Combine(app.Root, "data-broken");
+        var file = Path.Combine(data, "FenriVia", "settings.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        const string broken = "{ \"permissions\": { \"touch\": false, }";
+        File.WriteAllText(file, broken);
+
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        var error = Assert.ThrowsAny<Exception>(() => AppFixture.Start());
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(app.Root, "data"));
+        Assert.Contains($"The settings file {file} could not be read", error.ToString());
+        Assert.Equal(broken, File.ReadAllText(file));
+    }
+
+    [Fact]
     public async Task About_lists_the_licences_whose_text_is_served()
     {
         var about = await app.Client.GetFromJsonAsync<JsonElement>("/api/about");
