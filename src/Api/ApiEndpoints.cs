@@ -125,9 +125,9 @@ public static class ApiEndpoints
           : null;
         if (change is not null) return change;
         var before = settings.Get();
-        // The last Wi-Fi address always comes from the stored settings, so whatever the page sends
-        // for it is dropped.
-        var saved = settings.Update(_ => next with { Wifi = next.Wifi with { LastAddress = before.Wifi.LastAddress } });
+        // The last Wi-Fi address always comes from the stored settings, read under the store's lock so a
+        // connection saved meanwhile is kept, and whatever the page sends for it is dropped.
+        var saved = settings.Update(current => next with { Wifi = next.Wifi with { LastAddress = current.Wifi.LastAddress } });
         events.Publish("settings", saved);
         // Restart is true only when the port changed, for example from 5037 to 5038.
         return Results.Json(new { settings = saved, restart = saved.McpPort != before.McpPort }, Json.Options);
