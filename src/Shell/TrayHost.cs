@@ -33,6 +33,8 @@ public sealed class TrayHost : IDisposable
     private readonly Bitmap _green = ModernMenuRenderer.Dot(Color.FromArgb(0x34, 0xC7, 0x7B));
     private readonly Bitmap _amber = ModernMenuRenderer.Dot(Color.FromArgb(0xF0, 0xB4, 0x3C));
     private readonly Bitmap _red = ModernMenuRenderer.Dot(Color.FromArgb(0xE6, 0x50, 0x50));
+    private readonly Font _titleFont = new("Segoe UI Semibold", 10f);
+    private readonly Bitmap _titleImage;
 
     public event Action? ExitRequested;
 
@@ -50,6 +52,7 @@ public sealed class TrayHost : IDisposable
         _phone = phone;
         _baseUrl = baseUrl;
         _icon = LoadIcon();
+        _titleImage = _icon.ToBitmap();
 
         _menu = new ContextMenuStrip
         {
@@ -124,14 +127,16 @@ public sealed class TrayHost : IDisposable
     // ---------------------------------------------------------------- menu
     private void BuildMenu()
     {
+        // Clear does not dispose the items, so the previous opening's items and their drop-downs are disposed here.
+        foreach (var old in _menu.Items.Cast<ToolStripItem>().ToArray()) old.Dispose();
         _menu.Items.Clear();
 
         // Header — names the app and states the version it is running at, so a
         // stale tray process or an updated install is visible at a glance.
-        _menu.Items.Add(new ToolStripMenuItem($"FenriVia   v{AppInfo.Version}", _icon.ToBitmap())
+        _menu.Items.Add(new ToolStripMenuItem($"FenriVia   v{AppInfo.Version}", _titleImage)
         {
             Tag = "title",
-            Font = new Font("Segoe UI Semibold", 10f),
+            Font = _titleFont,
             Padding = new Padding(0, 4, 0, 4),
         }.Also(i => i.Click += (_, _) => OpenPage("devices")));
 
@@ -316,6 +321,8 @@ public sealed class TrayHost : IDisposable
         _green.Dispose();
         _amber.Dispose();
         _red.Dispose();
+        _titleFont.Dispose();
+        _titleImage.Dispose();
     }
 }
 
