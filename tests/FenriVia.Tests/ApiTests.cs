@@ -68,13 +68,9 @@ public sealed class ApiTests(AppFixture app) : AppTest(app)
     {
         var data = Path.Combine(app.Root, "data-broken");
         var file = Path.Combine(data, "FenriVia", "settings.json");
-        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         const string broken = "{ \"permissions\": { \"touch\": false, }";
-        File.WriteAllText(file, broken);
 
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-        var error = Assert.ThrowsAny<Exception>(() => AppFixture.Start());
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(app.Root, "data"));
+        var error = Assert.ThrowsAny<Exception>(() => app.StartOn(data, broken));
         Assert.Contains($"The settings file {file} could not be read", error.ToString());
         Assert.Equal(broken, File.ReadAllText(file));
     }

@@ -38,6 +38,17 @@ public sealed class AppFixture : IDisposable
         return (factory, factory.CreateClient());
     }
 
+    /// <summary>A start on a data folder of its own whose settings file holds <paramref name="settings"/>; the
+    /// tests' data folder is set again afterwards, whether or not the start succeeded.</summary>
+    public (WebApplicationFactory<McpServer>, HttpClient) StartOn(string data, string settings)
+    {
+        Directory.CreateDirectory(Path.Combine(data, "FenriVia"));
+        File.WriteAllText(Path.Combine(data, "FenriVia", "settings.json"), settings);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        try { return Start(); }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data")); }
+    }
+
     /// <summary>Puts back the one ready USB phone of a first start and the test's settings.</summary>
     public async Task ResetAsync()
     {

@@ -71,16 +71,10 @@ public sealed class WifiTests(AppFixture app) : AppTest(app)
     public async Task A_start_reconnects_to_the_last_address_when_asked(bool reconnect)
     {
         app.Adb("-s", AppFixture.Usb, "tcpip", "5555");
-        var data = Path.Combine(app.Root, $"data-{reconnect}");
-        Directory.CreateDirectory(Path.Combine(data, "FenriVia"));
-        File.WriteAllText(Path.Combine(data, "FenriVia", "settings.json"), new JsonObject
+        var (factory, client) = app.StartOn(Path.Combine(app.Root, $"data-{reconnect}"), new JsonObject
         {
             ["wifi"] = new JsonObject { ["reconnectAtStartup"] = reconnect, ["lastAddress"] = Address },
         }.ToJsonString());
-
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-        var (factory, client) = AppFixture.Start();
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(app.Root, "data"));
         using (factory)
         using (client)
         {
