@@ -103,8 +103,6 @@ public sealed partial class PhoneService
                 info?.Model ?? device.Model,
                 info?.Android,
                 info is not null && info.Width > 0 ? $"{info.Width}x{info.Height}" : null));
-
-            info = null;
         }
 
         return views;
@@ -128,7 +126,7 @@ public sealed partial class PhoneService
             ct);
 
         var lines = output.Replace("\r", "").Split('\n');
-        static string? At(int i, ref string[] l)
+        static string? At(int i, string[] l)
             => i < l.Length && !string.IsNullOrWhiteSpace(l[i]) ? l[i].Trim() : null;
 
         var (width, height) = (0, 0);
@@ -153,7 +151,7 @@ public sealed partial class PhoneService
 
         // The first three lines come from the three getprop calls, in order. An empty getprop
         // still takes up its line, so the positions hold, and a blank value becomes null.
-        var info = new DeviceInfo(At(0, ref lines), At(1, ref lines), At(2, ref lines), width, height);
+        var info = new DeviceInfo(At(0, lines), At(1, lines), At(2, lines), width, height);
         _info[serial] = info;
         return info;
     }
