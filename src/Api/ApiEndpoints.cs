@@ -116,14 +116,14 @@ public static class ApiEndpoints
       {
         // The checks run in order and only the first failure is reported. The ranges are
         // inclusive, and a size of 0 passes.
-        var change = next.McpPort is < 1024 or > 65535
+        var problem = next.McpPort is < 1024 or > 65535
           ? Problem(message: "The port must be between 1024 and 65535.")
           : next.Live.BitRateMbps is < 1 or > 100
           ? Problem(message: "The bit rate must be between 1 and 100 Mbps.")
           : next.Live.MaxSize < 0
           ? Problem(message: "The size cannot be negative.")
           : null;
-        if (change is not null) return change;
+        if (problem is not null) return problem;
         var before = settings.Get();
         // The last Wi-Fi address always comes from the stored settings, read under the store's lock so a
         // connection saved meanwhile is kept, and whatever the page sends for it is dropped.
@@ -170,7 +170,7 @@ public static class ApiEndpoints
         // An id not in the list gets 404, and a listed file missing on disk gets 400.
         var item = AppInfo.Licenses.FirstOrDefault(l => l.Id == id); if (item is null) return Results.NotFound();
         var path = Path.Combine(AppPaths.InstallDir, item.RelativePath);
-        return File.Exists(path) ? Results.Text(System.IO.File.ReadAllText(path), "text/plain; charset=utf-8")
+        return File.Exists(path) ? Results.Text(File.ReadAllText(path), "text/plain; charset=utf-8")
           : Problem("The license file is missing from the installation.");
       });
     }
