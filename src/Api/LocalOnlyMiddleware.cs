@@ -27,12 +27,12 @@ public sealed class LocalOnlyMiddleware(RequestDelegate next)
     /// The brackets are trimmed because IPv6 hosts arrive as "[::1]". Any 127.x address also counts
     /// as loopback.
     /// </summary>
-    static bool IsLoopbackHost(string host) => host.Equals(value: "localhost", StringComparison.OrdinalIgnoreCase)
+    static bool IsLoopbackHost(string host) => host.Equals("localhost", StringComparison.OrdinalIgnoreCase)
         || (IPAddress.TryParse(host.Trim('[', ']'), out var ip) && IPAddress.IsLoopback(ip));
 
     static Task Reject(HttpContext ctx)
     {
         ctx.Response.StatusCode = 403;
-        return ctx.Response.WriteAsync(text: "Only requests from this computer are accepted.");
+        return ctx.Response.WriteAsync("Only requests from this computer are accepted.");
     }
 }

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
-using FenriVia.Mcp;
 using Microsoft.AspNetCore.Http;
 
 namespace FenriVia.Mcp;
